@@ -46,7 +46,7 @@ namespace CertAgent
         Interface_VpnCert InterfaceVpnCert = new Interface_VpnCert();
 
 
-        string strCertFolder = "";
+        string strCertFolder = "Cert";
         string strCertSavePath = "Cert";
 
         /// <summary>
@@ -159,6 +159,7 @@ namespace CertAgent
         private void Tray_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             Tray.Visible = false;
+            Close();                    //종료 로그 기록(FormClosed)
             Application.Exit();
         }
 
