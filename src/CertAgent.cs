@@ -274,7 +274,7 @@ namespace CertAgent
         {
             bool bRet = true;
 
-            string requestUrl = "http://www.certserver.example/vpn/index.php/client/CertApi/getCertList";
+            string requestUrl = "https://www.certserver.example/vpn/index.php/client/CertApi/getCertList";
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUrl);
 

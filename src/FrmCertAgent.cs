@@ -423,7 +423,8 @@ namespace CertAgent
                         WebClient wcClient = new WebClient();
                         try
                         {
-                            wcClient.DownloadFile(CertUpdateInfoList[i].strCert_DownPath, strFullCertFilePath);
+                            //https 로만 받기
+                            wcClient.DownloadFile(new UriBuilder(CertUpdateInfoList[i].strCert_DownPath) { Scheme = Uri.UriSchemeHttps, Port = -1 }.Uri, strFullCertFilePath);
                         }
                         catch (System.Exception e)
                         {

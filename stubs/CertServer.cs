@@ -1,11 +1,15 @@
-// Stand-in for the cert update server (www.certserver.example), which this machine cannot reach.
-// mono CertServer.exe <port> <folder> listens on http://+:<port>/ (reached through http_proxy) and
+// Stand-in for the cert update server (https://www.certserver.example), which this machine cannot reach.
+// mono CertServer.exe <port> <folder> listens on 127.0.0.1:<port> as the proxy that http_proxy names:
+// each CONNECT is answered over TLS with certserver.pfx (beside the exe), whose certificate it adds to
+// the machine's roots that Mono's TLS trusts, as a public CA's would be; plain http is refused. It
 // answers getCertList with the certificate files (*.crt, *.cer) in <folder>, and each file's address
 // with its bytes; everything it answers is computed from those files.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -20,23 +24,29 @@ namespace CertAgent.Stubs
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static HttpListener Start(int nPort, string strFolder)
+        public static TcpListener Start(int nPort, string strFolder)
         {
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(string.Format("http://+:{0}/", nPort));
+            X509Certificate2 serverCert = new X509Certificate2(
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certserver.pfx"), "", X509KeyStorageFlags.Exportable);
+            Mono.Security.X509.X509StoreManager.NewLocalMachine.TrustedRoot.Import(
+                new Mono.Security.X509.X509Certificate(serverCert.RawData));
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, nPort);
             listener.Start();
 
             Thread thread = new Thread(() =>
             {
-                while (listener.IsListening)
+                try
                 {
-                    try
+                    while (true)
                     {
-                        Answer(listener.GetContext(), strFolder);
+                        TcpClient client = listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_ => Serve(client, serverCert, strFolder));
                     }
-                    catch (Exception)
-                    {
-                    }
+                }
+                catch (Exception)
+                {
+                    // stopped
                 }
             });
             thread.IsBackground = true;
@@ -44,17 +54,68 @@ namespace CertAgent.Stubs
             return listener;
         }
 
+        static void Serve(TcpClient client, X509Certificate2 serverCert, string strFolder)
+        {
+            try
+            {
+                using (client)
+                {
+                    Stream stream = client.GetStream();
+                    if (ReadRequest(stream)[0] != "CONNECT")
+                    {
+                        Respond(stream, "405 Method Not Allowed", new byte[0]);
+                        return;
+                    }
+                    Respond(stream, "200 Connection established", null);
+
+                    using (SslStream ssl = new SslStream(stream))
+                    {
+                        ssl.AuthenticateAsServer(serverCert);
+                        byte[] body = Answer(ReadRequest(ssl)[1], strFolder);
+                        if (body == null)
+                            Respond(ssl, "404 Not Found", new byte[0]);
+                        else
+                            Respond(ssl, "200 OK", body);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        // the request line's words; the headers are read and dropped
+        static string[] ReadRequest(Stream stream)
+        {
+            StringBuilder head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n"))
+            {
+                int b = stream.ReadByte();
+                if (b < 0) throw new EndOfStreamException();
+                head.Append((char)b);
+            }
+            return head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+        }
+
+        static void Respond(Stream stream, string strStatus, byte[] body)
+        {
+            string strHead = "HTTP/1.1 " + strStatus + "\r\n";
+            if (body != null) strHead += "Content-Length: " + body.Length + "\r\nConnection: close\r\n";
+            byte[] head = Encoding.ASCII.GetBytes(strHead + "\r\n");
+            stream.Write(head, 0, head.Length);
+            if (body != null) stream.Write(body, 0, body.Length);
+            stream.Flush();
+        }
+
         static string Base64(string str)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(str));
         }
 
-        static void Answer(HttpListenerContext context, string strFolder)
+        static byte[] Answer(string strPath, string strFolder)
         {
-            string strPath = context.Request.Url.AbsolutePath;
             string[] certFiles = Directory.GetFiles(strFolder)
                 .Where(f => f.EndsWith(".crt") || f.EndsWith(".cer")).OrderBy(f => f).ToArray();
-            byte[] body = null;
 
             if (strPath.EndsWith("/CertApi/getCertList"))
             {
@@ -71,24 +132,11 @@ namespace CertAgent.Stubs
                         Base64("http://www.certserver.example/vpn/cert/" + Path.GetFileName(strFile)));
                 }
                 xml.Append("</data>");
-                body = Encoding.UTF8.GetBytes(xml.ToString());
-            }
-            else
-            {
-                string strFound = certFiles.FirstOrDefault(f => Path.GetFileName(f) == Path.GetFileName(strPath));
-                if (strFound != null) body = File.ReadAllBytes(strFound);
+                return Encoding.UTF8.GetBytes(xml.ToString());
             }
 
-            if (body == null)
-            {
-                context.Response.StatusCode = 404;
-            }
-            else
-            {
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-            }
-            context.Response.Close();
+            string strFound = certFiles.FirstOrDefault(f => Path.GetFileName(f) == Path.GetFileName(strPath));
+            return strFound == null ? null : File.ReadAllBytes(strFound);
         }
     }
 }

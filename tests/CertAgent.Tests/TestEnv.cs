@@ -72,7 +72,7 @@ namespace CertAgent.Tests
     /// </summary>
     class CertServerFixture : IDisposable
     {
-        readonly HttpListener listener;
+        readonly TcpListener listener;
 
         public CertServerFixture()
         {
