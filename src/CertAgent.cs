@@ -126,6 +126,14 @@ namespace CertAgent
             return bRet;
         }
 
+        //이름이 subjectName 인 인증서 (FindBySubjectName 은 이름의 일부로도 찾음)
+        X509Certificate2Collection FindBySubjectName(X509Certificate2Collection certCollection, string subjectName)
+        {
+            return new X509Certificate2Collection(certCollection.Find(X509FindType.FindBySubjectName, subjectName, false)
+                .Cast<X509Certificate2>()
+                .Where(cert => string.Compare(cert.GetNameInfo(X509NameType.SimpleName, false), subjectName, true) == 0).ToArray());
+        }
+
         //인증서 존재유무 확인
         public bool FindCrt(string subjectName)
         {
@@ -138,8 +146,7 @@ namespace CertAgent
             {
                 X509Certificate2Collection certCollection = store.Certificates;
 
-                X509Certificate2Collection findResults =
-                certCollection.Find(X509FindType.FindBySubjectName, subjectName, false);
+                X509Certificate2Collection findResults = FindBySubjectName(certCollection, subjectName);
 
                 Console.WriteLine("인증서 Cnt:{0}", findResults.Count);
 
@@ -181,8 +188,7 @@ namespace CertAgent
             {
                 X509Certificate2Collection certCollection = store.Certificates;
 
-                X509Certificate2Collection findResults =
-                certCollection.Find(X509FindType.FindBySubjectName, subjectName, false);
+                X509Certificate2Collection findResults = FindBySubjectName(certCollection, subjectName);
 
                 Console.WriteLine("인증서 Cnt:{0}", findResults.Count);
 
@@ -233,7 +239,7 @@ namespace CertAgent
                     X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                     store.Open(OpenFlags.ReadWrite | OpenFlags.IncludeArchived);
                     X509Certificate2Collection certificatesForDeletion 
-                        = store.Certificates.Find(X509FindType.FindBySubjectName, subjectName, false);
+                        = FindBySubjectName(store.Certificates, subjectName);
 
                     foreach (X509Certificate2 cert in certificatesForDeletion)
                     {

@@ -35,6 +35,11 @@ namespace CertAgent.Tests
                 Assert.Equal(TestEnv.CertMadeDate, dtLocal);
                 Assert.False(certs.GetCertUpdateCheck(TestEnv.CertName, TestEnv.CertMadeDate));
                 Assert.True(certs.GetCertUpdateCheck(TestEnv.CertName, TestEnv.CertMadeDate.AddDays(1)));
+
+                // another server's name that is part of this one's finds and deletes nothing
+                Assert.False(certs.FindCrt("test.example", ref dtLocal));
+                Assert.False(certs.DeletCrt("test.example", ref strMsg));
+                Assert.True(certs.FindCrt(TestEnv.CertName));
             }
             finally
             {
