@@ -39,7 +39,7 @@ namespace CertAgent
 
         string strFindWindowTitle = null;               //윈도우 찾기위한 대상 윈도우 타이틀
 
-        LogMaker LogData = null;
+        LogMaker LogData = new LogMaker(Application.StartupPath);
 
         protected CertManager CertObj = new CertManager();
         public List<CertUpdateInfo> CertUpdateInfoList = new List<CertUpdateInfo>();
@@ -79,7 +79,7 @@ namespace CertAgent
             }
             else
             {
-                Application.Exit();
+                Environment.Exit(0);        //메세지 루프 전이라 Application.Exit 는 효과 없음
             }
 
             LogData = new LogMaker(Application.StartupPath);
@@ -188,6 +188,7 @@ namespace CertAgent
         private void 인증서업데이트_Event()
         {
             LogData.WriteLine(strFindWindowTitle + " 에서 인증서 업데이트 요청 통지");
+            if (CertUpdateThread != null && CertUpdateThread.IsAlive) return;   //업데이트 중이면 그 완료통지로 응답
 
             CertUpdateInfoList.Clear();
             //인증서 업데이트가 필요한 VPN 리스트 얻기
@@ -238,6 +239,7 @@ namespace CertAgent
                         strAppTitle[iAppIdx] = strAppTitle_1;
                         Console.Out.WriteLine("타이틀변경: {0} \n", strAppTitle_1);
                     }
+                    OurKey.Close();
                 }
             }
             catch 
@@ -302,6 +304,7 @@ namespace CertAgent
             {
                 val = Convert.ToInt32(OurKey.GetValue("Firewall"));
                 Console.Out.WriteLine("Fireeall 값:{0}", val);
+                OurKey.Close();
             }
             return val;
         }
@@ -314,6 +317,7 @@ namespace CertAgent
             {
                 OurKey.SetValue("Firewall", iFirewallVal);
                 Console.Out.WriteLine("Fireeall 값:{0}", iFirewallVal);
+                OurKey.Close();
             }
         }
 
