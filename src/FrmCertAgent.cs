@@ -82,8 +82,6 @@ namespace CertAgent
                 Environment.Exit(0);        //메세지 루프 전이라 Application.Exit 는 효과 없음
             }
 
-            LogData = new LogMaker(Application.StartupPath);
-
             string strExecPath = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             strCertSavePath = strExecPath + @"\" + strCertFolder;
             Console.Out.WriteLine(strCertSavePath);
