@@ -27,7 +27,7 @@ namespace CertAgent.Stubs
         public static TcpListener Start(int nPort, string strFolder)
         {
             X509Certificate2 serverCert = new X509Certificate2(
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certserver.pfx"), "", X509KeyStorageFlags.Exportable);
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certserver.pfx"), "");
             Mono.Security.X509.X509StoreManager.NewLocalMachine.TrustedRoot.Import(
                 new Mono.Security.X509.X509Certificate(serverCert.RawData));
 
