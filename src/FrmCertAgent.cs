@@ -66,7 +66,7 @@ namespace CertAgent
             if (aCommands.Length > 1)
             {
                 string arg = aCommands[1];
-                for (int index = 0; index < 1; index++)
+                for (int index = 0; index < strArgcName.Length; index++)
                 {
                     if (strArgcName[index].CompareTo(arg) == 0)
                     {
