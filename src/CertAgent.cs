@@ -407,13 +407,10 @@ namespace CertAgent
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            XmlNode xmlNode = null;
 
             try
             {
                 xmlDoc.LoadXml(strXmlDoc);
-
-                xmlNode = xmlDoc.SelectSingleNode("data");
 
                 XmlNodeList nodeList = xmlDoc.SelectNodes("/data/certupdateinfo");
 
