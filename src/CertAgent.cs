@@ -289,9 +289,9 @@ namespace CertAgent
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 if (request.HaveResponse && response != null)
                 {
-                    using (StreamReader reader2 = new StreamReader(response.GetResponseStream()))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
-                        string strXmlDoc = reader2.ReadToEnd();
+                        string strXmlDoc = reader.ReadToEnd();
 
                         if (XML.Parser_Result(strXmlDoc, ref strMsg) != 0)
                         {
@@ -308,7 +308,7 @@ namespace CertAgent
                                 bRet = false;
                             }
                         }
-                        reader2.Close();
+                        reader.Close();
                         response.Close();
                     }
                 }

@@ -230,12 +230,12 @@ namespace CertAgent
                 OurKey = OurKey.OpenSubKey(strObjName, true);
                 if (OurKey != null)
                 {
-                    String strAppTitle_1 = Convert.ToString(OurKey.GetValue("AppTitle"));
-                    Console.Out.WriteLine("Title :{0}\n", strAppTitle_1);
-                    if (strAppTitle_1 != "")
+                    String strRegAppTitle = Convert.ToString(OurKey.GetValue("AppTitle"));
+                    Console.Out.WriteLine("Title :{0}\n", strRegAppTitle);
+                    if (strRegAppTitle != "")
                     {
-                        strAppTitle[iAppIdx] = strAppTitle_1;
-                        Console.Out.WriteLine("타이틀변경: {0} \n", strAppTitle_1);
+                        strAppTitle[iAppIdx] = strRegAppTitle;
+                        Console.Out.WriteLine("타이틀변경: {0} \n", strRegAppTitle);
                     }
                     OurKey.Close();
                 }
